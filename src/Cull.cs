@@ -487,11 +487,12 @@ namespace QuaneVio {
             Cursor = Cursors.WaitCursor;
             var d = Transfer.Run(shots, pl, null);
             Cursor = Cursors.Default;
-            lastDone = d;
+            lastDone = d; var before = shots;
             if (d.Moved.Count > 0) {
                 // Comparison ignores case to match Windows paths. Every shot with any file in this
-                // set is dropped from the list, so a RAW and JPEG pair leaves together.
-                var moved = new HashSet<string>(d.Moved.Select(t => t.Item2), StringComparer.OrdinalIgnoreCase);
+                // set is dropped from the list, so a RAW and JPEG pair leaves together. Both places
+                // count: moved picks point at their new files, rejects set aside at their old ones.
+                var moved = new HashSet<string>(d.Moved.SelectMany(t => new[] { t.Item1, t.Item2 }), StringComparer.OrdinalIgnoreCase);
                 shots = shots.Where(s => !s.Files.Any(moved.Contains)).ToList();
                 // gen is raised before the caches are cleared because indices now refer to a
                 // shorter list. The background pass then rebuilds thumbnails for the remaining
@@ -508,8 +509,9 @@ namespace QuaneVio {
                 MessageBoxButtons.YesNoCancel, d.Fail > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
             if (yn == DialogResult.Yes) { try { Process.Start("explorer.exe", "\"" + pl.Dest + "\""); } catch { } }
             // Cancel reverses the transfer and reopens the folder, so the shot list and saved
-            // marks are read again from disk.
-            if (yn == DialogResult.Cancel) { int nf = Transfer.Undo(d); Open(folder); Toast(nf == 0 ? "元に戻しました" : nf + "件は戻せませんでした（ごみ箱を見てください）"); }
+            // marks are read again from disk. The list from before the transfer is put back first,
+            // so Open saves the marks of the shots that had left it.
+            if (yn == DialogResult.Cancel) { int nf = Transfer.Undo(d); shots = before; Open(folder); Toast(nf == 0 ? "元に戻しました" : nf + "件は戻せませんでした（ごみ箱を見てください）"); }
         }
 
         void Help() { MessageBox.Show(this,
@@ -574,5 +576,10 @@ Ctrl+Z … 1つ前に戻す　F11 … 全画面
             if (args.Length > 0) main.Shown += delegate { main.Open(Directory.Exists(args[0]) ? args[0] : Path.GetDirectoryName(args[0])); };
             Application.Run(main); return 0;
         }
+    }
+
+    // 絵と帯の下地。ちらつかないように二重に描き、大きさが変わったら描き直す
+    class DBPanel : Panel {
+        public DBPanel() { DoubleBuffered = true; ResizeRedraw = true; }
     }
 }

@@ -124,7 +124,7 @@ namespace QuaneVio
             Ok(Logic.Count(set) == "採用 1・不採用 1・まだ 5（全部で 7）", "数え " + Logic.Count(set));
 
             // 番号：空いている物にして、同じ名前は2組に付けない
-            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { @"D:\o\IMG_1.CR2", @"D:\o\IMG_1 (2).JPG" };
+            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { Path.Combine(@"D:\o", "IMG_1.CR2"), Path.Combine(@"D:\o", "IMG_1 (2).JPG") };
             // Number 1 has the CR2 taken and number 2 has the JPG taken, so 3 is the first number
             // free for both files of the pair.
             Ok(Logic.FreeNumber(@"D:\o", new[] { @"C:\IMG_1.CR2", @"C:\IMG_1.JPG" }, taken.Contains) == 3, "組の番号をそろえる");
@@ -159,6 +159,12 @@ namespace QuaneVio
             // The subsecond text "45" is read as 0.45 s, giving 450 ms.
             Ok(info.Taken == new DateTime(2026, 10, 28, 9, 15, 30, 450), "RAW の撮影時刻 " + info.Taken.ToString("O"));
             Ok(Img.Taken(rawSrc) == new DateTime(2026, 10, 28, 9, 15, 30, 450), "撮影時刻だけ読む（RAW）");
+            // JPEG の中の Exif：FakeRaw の TIFF を APP1 "Exif" にして SOI の後ろに入れる
+            var tiff = FakeRaw(new byte[0], new byte[0], "2026:10:28 09:15:31", "5");
+            var exifJpeg = new List<byte> { 0xFF, 0xD8, 0xFF, 0xE1, (byte)((tiff.Length + 8) >> 8), (byte)(tiff.Length + 8) };
+            exifJpeg.AddRange(Encoding.ASCII.GetBytes("Exif\0\0")); exifJpeg.AddRange(tiff); exifJpeg.AddRange(Photo(320, 240, 4, false).Skip(2));
+            using (g = Img.Load(Save(root, "exif.jpg", exifJpeg.ToArray()), new Size(4000, 4000), false, out info))
+                Ok(info.Orient == 6 && g.Width == 240 && info.Taken == new DateTime(2026, 10, 28, 9, 15, 31, 500), "JPEG の Exif（向き・撮影時刻）");
             int fs, fl;
             Raw.FindJpeg(new byte[] { 1, 2, 3, 0xFF, 0xD8, 0xFF, 0xC3, 0, 11 }, out fs, out fl);
             Ok(fl == 0, "ロスレスや途中で切れた物は使わない");
@@ -197,6 +203,31 @@ namespace QuaneVio
             var d3 = Transfer.Run(ps2, new Plan { Dest = dest, PickOnly = false, RejectsAside = true }, null);
             Ok(d3.Aside == 1 && File.Exists(Path.Combine(src, "_不採用", "P3.JPG")) && !File.Exists(Path.Combine(src, "P3.JPG")), "不採用は「_不採用」へよける（消さない）");
             Ok(Transfer.Undo(d3) == 0 && File.Exists(Path.Combine(src, "P3.JPG")), "よけたのを元に戻す");
+
+            // 窓の仕事：キーは押したときと同じ道（PreProcessMessage → ProcessCmdKey）で送る
+            Cull.TestMode = true;
+            string win = Path.Combine(root, "win");
+            Directory.CreateDirectory(win);
+            for (int i = 1; i <= 5; i++) Save(win, "P" + i + ".JPG", Photo(320, 240, 20 + i, false));
+            File.WriteAllBytes(Path.Combine(win, "P2.CR2"), raw);
+            // The photos have no Exif, so their file times are their capture times: P5, an hour
+            // later, stands outside the burst of P1 to P4.
+            File.SetLastWriteTime(Path.Combine(win, "P5.JPG"), DateTime.Now.AddHours(1));
+            using (var c = new Cull())
+            {
+                Action<Keys> key = k => { var m = Message.Create(c.Handle, 0x100, (IntPtr)(int)k, IntPtr.Zero); c.PreProcessMessage(ref m); };
+                c.Open(win);
+                Ok(c.shots.Count == 5 && c.shots[1].Files.Count == 2 && c.pos == 0, "窓で開く（組・まだの1枚目から）");
+                key(Keys.P); key(Keys.X); key(Keys.D3);
+                Ok(c.shots[0].Mark == 1 && c.shots[1].Mark == -1 && c.shots[2].Stars == 3 && c.pos == 2, "P・X・星（印で次へ）");
+                key(Keys.Home); key(Keys.N);
+                Ok(c.pos == 2, "N で次のまだ");
+                for (int w = 0; w < 300 && c.shots.Any(s => s.Burst == 0); w++) { Application.DoEvents(); System.Threading.Thread.Sleep(100); }
+                key(Keys.Right); key(Keys.B);
+                Ok(c.shots[3].Mark == 1 && c.shots[2].Mark == -1 && c.shots[1].Mark == -1 && c.shots[4].Mark == 0, "B で連写のこの1枚だけ採用");
+                key(Keys.Z | Keys.Control);
+                Ok(c.shots[3].Mark == 0 && c.shots[2].Mark == 0 && c.shots[1].Mark == -1, "Ctrl+Z で B をまとめて戻す");
+            }
 
             Directory.Delete(root, true);
             Console.WriteLine(ng == 0 ? "ALL OK" : ng + " NG");
