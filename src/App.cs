@@ -51,7 +51,7 @@ public static class Transfer {
                 if (p.Move) { t.Files = placed; t.Show = placed.FirstOrDefault(f => !Logic.IsRaw(f)) ?? placed[0]; }
                 done.Shots++;
             } catch (Exception ex) { done.Fail++; done.Err = ex.Message; }
-            n++; if (progress != null) progress(n, batch.Count);
+            finally { n++; if (progress != null) progress(n, batch.Count); }
         }
         if (p.RejectsAside) {
             foreach (var t in shots.Where(s => s.Mark == -1)) {
@@ -64,6 +64,7 @@ public static class Transfer {
                     foreach (var s in t.Files.ToList()) {
                         var nd = Path.Combine(rej, Logic.NumberedName(s, num));
                         File.Move(s, nd); done.Moved.Add(Tuple.Create(s, nd));
+                        t.Files[t.Files.IndexOf(s)] = nd; if (t.Show == s) t.Show = nd;
                     }
                     done.Aside++;
                 } catch (Exception ex) { done.Fail++; done.Err = ex.Message; }

@@ -131,7 +131,7 @@ namespace QuaneVio {
             // subfolders are searched as well. Access errors there leave the list empty.
             if (files.Count == 0) try { files = Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Where(Logic.IsPhoto).ToList(); } catch { }
             folder = dir; shots = Logic.Group(files);
-            undo.Clear(); lastDone = null; zoom100 = false; fullFor = -1;
+            undo.Clear(); sharpest.Clear(); lastDone = null; zoom100 = false; fullFor = -1;
             int kept = Logic.LoadState(shots, ReadState());
             Text = Path.GetFileName(dir.TrimEnd('\\')) + " ― ネコ写真えらび";
             if (shots.Count == 0) { Rebuild(0); Toast("このフォルダには写真がありません"); return; }
@@ -274,18 +274,20 @@ namespace QuaneVio {
         // ---------- 読み込み ----------
         Tuple<Bitmap, Info> Get(int i) { lock (lk) { Tuple<Bitmap, Info> c; if (cache.TryGetValue(i, out c)) return c; } return null; }
 
-        Tuple<Bitmap, Info> LoadNow(int i) {
+        Tuple<Bitmap, Info> LoadNow(int i, int g) {
             try {
-                Info info; Bitmap b = Img.Load(shots[i].Show, Screen.FromControl(this).Bounds.Size, false, out info);
+                var s = shots[i];
+                Info info; Bitmap b = Img.Load(s.Show, Screen.FromControl(this).Bounds.Size, false, out info);
                 var tp = Tuple.Create(b, info);
                 // A negative Sharp means not measured yet. The value is filled by whichever loader
                 // reaches the shot first, here or in the background pass.
-                if (shots[i].Sharp < 0) shots[i].Sharp = Logic.Sharpness(Img.Gray(b, out int gw, out int gh), gw, gh);
-                if (info.Taken != DateTime.MinValue) shots[i].Taken = info.Taken;
+                if (s.Sharp < 0) s.Sharp = Logic.Sharpness(Img.Gray(b, out int gw, out int gh), gw, gh);
+                if (info.Taken != DateTime.MinValue) s.Taken = info.Taken;
                 // Another thread may have stored the same index while this one was decoding. The
                 // first entry wins, the duplicate bitmap is disposed, and both callers get the
-                // same tuple.
-                lock (lk) { if (!cache.ContainsKey(i)) cache[i] = tp; else { b.Dispose(); tp = cache[i]; } }
+                // same tuple. A picture decoded for an older gen is dropped, as its index may now
+                // mean another shot.
+                lock (lk) { if (g != gen) { b.Dispose(); return null; } if (!cache.ContainsKey(i)) cache[i] = tp; else { b.Dispose(); tp = cache[i]; } }
                 return tp;
             } catch { return null; }
         }
@@ -300,11 +302,11 @@ namespace QuaneVio {
             // Entries outside the wanted window are disposed, not just removed. At most five
             // decoded screen-size images stay alive: the current one, three ahead and one behind.
             lock (lk) foreach (var k in cache.Keys.Where(x => !want.Contains(x)).ToList()) { cache[k].Item1.Dispose(); cache.Remove(k); }
-            if (Get(i) == null) LoadNow(i);
+            if (Get(i) == null) LoadNow(i, g);
             ThreadPool.QueueUserWorkItem(delegate {
                 // The current shot was already loaded synchronously above, so only the neighbours
                 // are fetched here. The loop stops as soon as a new folder is opened.
-                foreach (var k in want.Skip(1)) { if (g != gen) return; if (Get(k) == null) LoadNow(k); }
+                foreach (var k in want.Skip(1)) { if (g != gen) return; if (Get(k) == null) LoadNow(k, g); }
             });
         }
 
@@ -364,7 +366,7 @@ namespace QuaneVio {
         }
 
         void DrawShot(Graphics g, int i, Rectangle box, bool main) {
-            var tp = Get(i) ?? LoadNow(i); var s = shots[i];
+            var tp = Get(i) ?? LoadNow(i, gen); var s = shots[i];
             if (tp == null) { g.DrawString("読めませんでした: " + Path.GetFileName(s.Show), Font, Brushes.Salmon, box.X + 20, box.Y + 20); return; }
             var b = tp.Item1;
             if (zoom100 && main) {
@@ -467,7 +469,7 @@ namespace QuaneVio {
         public void Toast(string t) { msg = t; msgT.Stop(); msgT.Start(); pic.Invalidate(); }
 
         // ---------- 状態ファイル（写真専用の場所） ----------
-        static string StateDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenmeVio", "photo-cull"); } }
+        internal static string StateDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FenmeVio", "photo-cull"); } }
 
         string ReadState() { try { var p = Path.Combine(StateDir, Logic.StateName(folder)); return File.Exists(p) ? File.ReadAllText(p) : ""; } catch { return ""; } }
 
@@ -485,19 +487,22 @@ namespace QuaneVio {
                 if (f.ShowDialog(this) != DialogResult.OK) return;
                 else pl = f.Plan;
             Cursor = Cursors.WaitCursor;
+            // Names and marks as they are before the transfer, which points moved shots at their
+            // new, maybe numbered, names.
+            var before = shots.Select(s => new Shot { Show = s.Show, Mark = s.Mark, Stars = s.Stars }).ToList();
             var d = Transfer.Run(shots, pl, null);
             Cursor = Cursors.Default;
-            lastDone = d; var before = shots;
+            lastDone = d;
             if (d.Moved.Count > 0) {
                 // Comparison ignores case to match Windows paths. Every shot with any file in this
-                // set is dropped from the list, so a RAW and JPEG pair leaves together. Both places
-                // count: moved picks point at their new files, rejects set aside at their old ones.
-                var moved = new HashSet<string>(d.Moved.SelectMany(t => new[] { t.Item1, t.Item2 }), StringComparer.OrdinalIgnoreCase);
+                // set is dropped from the list, so a RAW and JPEG pair leaves together.
+                var moved = new HashSet<string>(d.Moved.Select(t => t.Item2), StringComparer.OrdinalIgnoreCase);
                 shots = shots.Where(s => !s.Files.Any(moved.Contains)).ToList();
                 // gen is raised before the caches are cleared because indices now refer to a
-                // shorter list. The background pass then rebuilds thumbnails for the remaining
-                // shots.
-                gen++; lock (lk) { cache.Clear(); thumbs.Clear(); }
+                // shorter list, as do undo, fullFor and sharpest. The background pass then rebuilds
+                // thumbnails for the remaining shots.
+                gen++; undo.Clear(); fullFor = -1; sharpest.Clear();
+                lock (lk) { foreach (var t in cache.Values) t.Item1.Dispose(); cache.Clear(); foreach (var b in thumbs.Values) b.Dispose(); thumbs.Clear(); }
                 StartBackground();
             }
             SaveState();
@@ -509,8 +514,8 @@ namespace QuaneVio {
                 MessageBoxButtons.YesNoCancel, d.Fail > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
             if (yn == DialogResult.Yes) { try { Process.Start("explorer.exe", "\"" + pl.Dest + "\""); } catch { } }
             // Cancel reverses the transfer and reopens the folder, so the shot list and saved
-            // marks are read again from disk. The list from before the transfer is put back first,
-            // so Open saves the marks of the shots that had left it.
+            // marks are read again from disk. The names and marks from before the transfer are put
+            // back first, so Open saves them in place of the shortened list.
             if (yn == DialogResult.Cancel) { int nf = Transfer.Undo(d); shots = before; Open(folder); Toast(nf == 0 ? "元に戻しました" : nf + "件は戻せませんでした（ごみ箱を見てください）"); }
         }
 

@@ -42,13 +42,14 @@ namespace QuaneVio
                 Bitmap img = b;
                 // Shrinking to 1/8 and scaling back up removes the edges, so the sharpness test
                 // has a clearly blurrier image to compare.
-                if (blur) { img = new Bitmap(b, w / 8, h / 8); img = new Bitmap(img, w, h); }
+                if (blur) using (var small = new Bitmap(b, w / 8, h / 8)) img = new Bitmap(small, w, h);
                 using (var ms = new MemoryStream())
                 {
                     var enc = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                     var prm = new EncoderParameters(1);
                     prm.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 85L);
                     img.Save(ms, enc, prm);
+                    if (img != b) img.Dispose();
                     return ms.ToArray();
                 }
             }
@@ -201,7 +202,7 @@ namespace QuaneVio
             ps2 = Logic.Group(Directory.GetFiles(src));
             ps2[2].Mark = -1;
             var d3 = Transfer.Run(ps2, new Plan { Dest = dest, PickOnly = false, RejectsAside = true }, null);
-            Ok(d3.Aside == 1 && File.Exists(Path.Combine(src, "_不採用", "P3.JPG")) && !File.Exists(Path.Combine(src, "P3.JPG")), "不採用は「_不採用」へよける（消さない）");
+            Ok(d3.Aside == 1 && File.Exists(Path.Combine(src, "_不採用", "P3.JPG")) && !File.Exists(Path.Combine(src, "P3.JPG")) && ps2[2].Show == Path.Combine(src, "_不採用", "P3.JPG"), "不採用は「_不採用」へよける（消さない）");
             Ok(Transfer.Undo(d3) == 0 && File.Exists(Path.Combine(src, "P3.JPG")), "よけたのを元に戻す");
 
             // 窓の仕事：キーは押したときと同じ道（PreProcessMessage → ProcessCmdKey）で送る
@@ -227,6 +228,34 @@ namespace QuaneVio
                 Ok(c.shots[3].Mark == 1 && c.shots[2].Mark == -1 && c.shots[1].Mark == -1 && c.shots[4].Mark == 0, "B で連写のこの1枚だけ採用");
                 key(Keys.Z | Keys.Control);
                 Ok(c.shots[3].Mark == 0 && c.shots[2].Mark == 0 && c.shots[1].Mark == -1, "Ctrl+Z で B をまとめて戻す");
+
+                // 採用を移す：開いたダイアログにはタイマーから答える。移動で実行し、結果の問い
+                // （Mono では MessageBox も Form）には reply
+                var reply = DialogResult.No;
+                var answer = new Timer { Interval = 200 };
+                answer.Tick += delegate
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                        if (f is MoveForm) { f.Controls.OfType<RadioButton>().First(r => r.Text == "移動").Checked = true; f.AcceptButton.PerformClick(); }
+                        else if (f.Modal) f.DialogResult = reply;
+                };
+                answer.Start(); c.Show();
+                var moveB = (Button)c.Controls.Cast<Control>().SelectMany(p => p.Controls.Cast<Control>()).First(b => b.Text == "採用を移す…");
+                // P1 leaves the list, so P4 and P5 move up; the star entries pushed for P4 must not
+                // land on P5.
+                key(Keys.End); key(Keys.Left); key(Keys.D4); key(Keys.D5);
+                moveB.PerformClick(); key(Keys.Z | Keys.Control);
+                Ok(c.shots.Count == 4 && c.shots[2].Stars == 5 && c.shots[3].Stars == 0, "移したあとの Ctrl+Z は残りの写真に触れない");
+                // A P3.JPG already in 採用 makes the pick move as "P3 (2).JPG"; Cancel must still
+                // bring back its mark and stars. They come back through the saved state, so
+                // TestMode is off for this case and its state file is deleted after.
+                File.WriteAllText(Path.Combine(win, "採用", "P3.JPG"), "先客");
+                Cull.TestMode = false; reply = DialogResult.Cancel;
+                key(Keys.Home); key(Keys.Right); key(Keys.P);
+                moveB.PerformClick();
+                Ok(c.shots.Count == 4 && c.shots[1].Mark == 1 && c.shots[1].Stars == 3, "移動をキャンセル（番号を付けて移った物の印も戻る）");
+                Cull.TestMode = true; answer.Stop();
+                File.Delete(Path.Combine(Cull.StateDir, Logic.StateName(win)));
             }
 
             Directory.Delete(root, true);
