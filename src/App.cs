@@ -6,8 +6,6 @@ using System.Drawing.Imaging;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using WinMedia = System.Windows.Media;
-using WinInterop = System.Windows.Interop;
 
 namespace QuaneVio {
 public static class Transfer {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
 using System.IO;
 using System.Drawing;
 using System.Drawing.Imaging;
