@@ -58,14 +58,14 @@ namespace QuaneVio
         public static byte[] FakeRaw(byte[] small, byte[] big, string taken, string sub)
         {
             // Little-endian TIFF header: "II", the value 42, then IFD0 at offset 8.
-            var o = new System.Collections.Generic.List<byte> { 0x49, 0x49, 42, 0, 8, 0, 0, 0 };
+            var o = new List<byte> { 0x49, 0x49, 42, 0, 8, 0, 0, 0 };
             Action<int> u16 = v => { o.Add((byte)v); o.Add((byte)(v >> 8)); };
             Action<int> u32 = v => { u16(v & 0xFFFF); u16(v >> 16); };
 
             // Each IFD is a 2-byte count, 12 bytes per entry and a 4-byte next link; with 2
             // entries that is 28 bytes, so ExifIFD starts at 36 and the time string at 64.
             int exifPos = 8 + 2 + 24 + 4;          // IFD0：2個
-            int mnPos   = exifPos + 2 + 24 + 4;    // ExifIFD：2個
+            int takenPos = exifPos + 2 + 24 + 4;   // ExifIFD：2個
             // IFD0
             u16(2);
             // A SHORT value of 6 is left-justified in the 4-byte field, followed by 0 padding.
@@ -73,7 +73,7 @@ namespace QuaneVio
             u16(0x8769); u16(4); u32(1); u32(exifPos); u32(0);
             // ExifIFD
             u16(2);
-            u16(0x9003); u16(2); u32(20); u32(mnPos);               // 撮影時刻
+            u16(0x9003); u16(2); u32(20); u32(takenPos);            // 撮影時刻
             // A count of 4 fits in the value field, so the string is stored inline with no offset;
             // shorter input is padded with NULs.
             u16(0x9291); u16(2); u32(4);
@@ -116,8 +116,8 @@ namespace QuaneVio
             Ok(string.Join(",", set.Select(x => x.Burst)) == "1,1,1,2,2,3,4", "連写のまとまり " + string.Join(",", set.Select(x => x.Burst)));
             // -1 is set on shot 4 to show that a negative value must not win its group.
             set[0].Sharp = 10; set[1].Sharp = 50; set[2].Sharp = 30; set[3].Sharp = 5; set[4].Sharp = -1;
-            var espace = Logic.Sharpest(set);
-            Ok(espace.Count == 1 && espace.Contains(1), "まとまりでいちばんくっきり");
+            var best = Logic.Sharpest(set);
+            Ok(best.Count == 1 && best.Contains(1), "まとまりでいちばんくっきり");
             set[0].Mark = 1; set[1].Mark = -1; set[2].Stars = 3;
             Ok(Logic.Pass(set[0], "pick") && Logic.Pass(set[1], "reject") && Logic.Pass(set[2], "star") && Logic.Pass(set[2], "rest") && !Logic.Pass(set[0], "rest"), "しぼり込み");
             Ok(Logic.NextUndecided(set, 0) == 2 && Logic.NextUndecided(set, 6) == -1, "次のまだ");
