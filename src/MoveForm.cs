@@ -26,7 +26,7 @@ namespace QuaneVio
         /// untouched default rather than the edited values.
         /// </summary>
         public Plan Plan = new Plan();
-        private readonly CheckBox pick = new CheckBox(), trash = new CheckBox(), xmp = new CheckBox(), useStars = new CheckBox();
+        private readonly CheckBox pick = new CheckBox(), aside = new CheckBox(), xmp = new CheckBox(), useStars = new CheckBox();
         private readonly NumericUpDown stars = new NumericUpDown();
         private readonly TextBox dest = new TextBox();
         private readonly RadioButton copy = new RadioButton(), move = new RadioButton();
@@ -73,8 +73,8 @@ namespace QuaneVio
             Add(copy); Add(move);
 
             top += 36;
-            trash.Text = "不採用（✖）は「_不採用」フォルダへよける（消しません）"; trash.SetBounds(90, top, 400, 24);
-            Add(trash);
+            aside.Text = "不採用（✖）は「_不採用」フォルダへよける（消しません）"; aside.SetBounds(90, top, 400, 24);
+            Add(aside);
             top += 30;
             xmp.Text = "星と印を .xmp でも残す（Lightroom・Bridge などで読めます）"; xmp.SetBounds(90, top, 420, 24);
             Add(xmp);
@@ -98,11 +98,11 @@ namespace QuaneVio
                 // throw.
                 if (last.MinStars > 0) stars.Value = last.MinStars;
                 move.Checked = last.Move; copy.Checked = !last.Move;
-                trash.Checked = last.RejectsAside; xmp.Checked = last.Xmp;
+                aside.Checked = last.RejectsAside; xmp.Checked = last.Xmp;
             }
             // dest and xmp are not watched, since neither changes how many shots or files the
             // summary counts.
-            foreach (Control c in new Control[] { pick, useStars, stars, copy, move, trash })
+            foreach (Control c in new Control[] { pick, useStars, stars, copy, move, aside })
             {
                 if (c is CheckBox cb) cb.CheckedChanged += (s, e) => Sum();
                 else if (c is RadioButton rb) rb.CheckedChanged += (s, e) => Sum();
@@ -119,7 +119,7 @@ namespace QuaneVio
             return new Plan
             {
                 PickOnly = pick.Checked, MinStars = useStars.Checked ? (int)stars.Value : 0,
-                Dest = dest.Text.Trim(), Move = move.Checked, RejectsAside = trash.Checked, Xmp = xmp.Checked,
+                Dest = dest.Text.Trim(), Move = move.Checked, RejectsAside = aside.Checked, Xmp = xmp.Checked,
             };
         }
 
