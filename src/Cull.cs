@@ -374,7 +374,7 @@ namespace QuaneVio {
                     // Only one full-size image is kept, for the shot currently zoomed. It is
                     // replaced when a different shot is zoomed.
                     if (fullImg != null) fullImg.Dispose(); fullImg = null;
-                    try { Info _i; fullImg = Img.Load(s.Show, Size.Empty, true, out _i); fullFor = i; } catch { }
+                    try { fullImg = Img.Load(s.Show, Size.Empty, true, out _); fullFor = i; } catch { }
                 }
                 // When full-size decoding failed, the screen-size image is shown unscaled instead.
                 var fb = fullImg ?? b;
