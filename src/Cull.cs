@@ -402,8 +402,8 @@ namespace QuaneVio {
             string line = Path.GetFileName(s.Show) + (s.HasRaw && s.HasJpeg ? " ＋RAW" : "") + "　" + tp.Item2.Exp +
                 (tp.Item2.Taken != DateTime.MinValue ? "　" + tp.Item2.Taken.ToString("M/d HH:mm:ss") : "") +
                 (zoom100 && main ? (s.HasRaw && !s.HasJpeg && fullImg != null && fullImg.Width < 2400 ? "　拡大（RAW の中の見本が小さいので本当の100%ではありません）" : "　100%（ドラッグで動かす）") : "");
-            var g2 = shots.Where(o => o.Burst == s.Burst).ToList();
-            if (s.Burst > 0 && g2.Count > 1) line += "　連写 " + (g2.IndexOf(s) + 1) + "/" + g2.Count;
+            var burst = shots.Where(o => o.Burst == s.Burst).ToList();
+            if (s.Burst > 0 && burst.Count > 1) line += "　連写 " + (burst.IndexOf(s) + 1) + "/" + burst.Count;
             DrawBox(g, line, new Point(box.X + 10, box.Bottom - 40), Color.White);
         }
 
